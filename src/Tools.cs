@@ -163,8 +163,8 @@ internal sealed class ToolInstaller
                 // This is used for progress only. Acceptance rests on the lock's size and digest
                 // below.
                 long expected = answer.Content.Headers.ContentLength ?? tool.Size;
-                await using (var source = await answer.Content.ReadAsStreamAsync(cancel))
-                await using (var target = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
+                using (var source = await answer.Content.ReadAsStreamAsync(cancel))
+                using (var target = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true))
                 {
                     var buffer = new byte[64 * 1024];
                     long read = 0; int n;
@@ -239,7 +239,7 @@ internal sealed class ToolInstaller
         File.WriteAllText(StampPath(tool), tool.Sha256 + "\n");
     }
 
-    private static void CopyTree(string from, string to)
+    internal static void CopyTree(string from, string to)
     {
         Directory.CreateDirectory(to);
         foreach (string file in Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories))
@@ -252,7 +252,7 @@ internal sealed class ToolInstaller
 
     public static async Task<string> HashAsync(string path, CancellationToken cancel)
     {
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true);
         // Lowercase, to equal the digests Read insists on.
         return Convert.ToHexString(await SHA256.HashDataAsync(stream, cancel)).ToLowerInvariant();
     }

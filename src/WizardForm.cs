@@ -397,7 +397,7 @@ sealed class WizardForm : Form
                     // of 0.5 shows 0.18 + 0.41 = 0.59, so 59 %. An empty stage text falls back to
                     // "Compilation".
                     Stage(text.Length > 0 ? text : "Compilation", 0.18 + 0.82 * fraction);
-                }, Line, setup.Fsr, setup.HotCode), token);
+                }, Line, setup.Fsr, setup.HotCode, token), token);
             if (!built.Ok)
             {
                 Fail(built.Error ?? $"Le build s'est arrêté (code {built.Code}).", built.Tail);
