@@ -165,8 +165,8 @@ internal sealed class Setup
                 if (tail.Count > 20) tail.Dequeue();
             }
             var step = Regex.Match(e.Data, @"^\[(\d+)/(\d+)\]\s*(.*)$");
-            if (step.Success && int.Parse(step.Groups[2].Value) > 0)
-                progress(0.1 + 0.9 * int.Parse(step.Groups[1].Value) / int.Parse(step.Groups[2].Value), step.Groups[3].Value);
+            if (step.Success && int.Parse(step.Groups[2].Value) is int total and > 0)
+                progress(0.1 + 0.9 * int.Parse(step.Groups[1].Value) / total, step.Groups[3].Value);
         };
         process.OutputDataReceived += output;
         process.ErrorDataReceived += output;
