@@ -82,8 +82,9 @@ internal sealed class ToolInstaller
     }
 
     // The tools already unpacked in `seedRoot`, exactly as Install puts them: preferred over the network.
-    // The folder is copied whatever its stamp says, and then restamped, so the stamp names the sha256 the
-    // lock names. Only the folders the requested version's stamp does not already put there are taken.
+    // A folder stamped for another digest holds another version and is left for Install to fetch; the others
+    // are copied and restamped, so the stamp names the sha256 the lock names. Only the folders the requested
+    // version's stamp does not already put there are taken.
     public void Seed(string seedRoot)
     {
         foreach (var tool in tools)
@@ -91,6 +92,8 @@ internal sealed class ToolInstaller
             if (Present(tool)) continue;
             string there = Path.Combine(seedRoot, Path.GetFileName(FolderOf(tool)));
             if (!Directory.Exists(there)) continue;
+            string stamp = Path.Combine(there, Path.GetFileName(StampPath(tool)));
+            if (File.Exists(stamp) && File.ReadAllText(stamp).Trim() != tool.Sha256) continue;
             line($"{tool.Name}: taken from {there}");
             CopyTree(there, FolderOf(tool));
             // Restamping makes Present true for this lock's digest on the next run.

@@ -123,16 +123,16 @@ public class ToolInstallerTests
     }
 
     [Fact]
-    public void SeedCopiesAndRestampsAFolder()
+    public void SeedLeavesAFolderStampedForAnotherDigest()
     {
         using var scratch = new Scratch();
         Directory.CreateDirectory(scratch["seed/LLVM"]);
-        File.WriteAllText(scratch["seed/LLVM/.ocadim-tool"], "an older digest");
+        File.WriteAllText(scratch["seed/LLVM/.ocadim-tool"], new string('b', 64));
         var tool = new BuildTool("LLVM", "1", new string('a', 64), 1, "LongshotBuilder/tools/LLVM", "-", new[] { "https://a.invalid/x.zip" });
         var installer = new ToolInstaller(scratch["tools"], new List<BuildTool> { tool }, _ => { });
-        Assert.False(installer.AllPresent);
 
         installer.Seed(scratch["seed"]);
-        Assert.True(installer.AllPresent);
+        Assert.False(installer.AllPresent);
+        Assert.False(Directory.Exists(scratch["tools/LLVM"]));
     }
 }
