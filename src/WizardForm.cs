@@ -764,7 +764,7 @@ sealed class WizardForm : Form
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
-        if (building)
+        if (building && !closing)
         {
             if (MessageBox.Show(this, "Une compilation est en cours. Quitter l'arrête (le dossier restera reprenable). Quitter ?",
                     "OcaDim", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
@@ -775,9 +775,15 @@ sealed class WizardForm : Form
             // Set before cancelling, so Cancelled skips its dialog and does not rebuild a page.
             closing = true;
             cancel?.Cancel();
-            // Waits at most 20 seconds for the build task before the window closes; a fault from
-            // it is ignored.
-            try { running?.Wait(TimeSpan.FromSeconds(20)); } catch (AggregateException) { }
+            // The build task ends on this thread, so the window waits for it without blocking, at
+            // most 20 seconds, then closes; a fault from it is ignored.
+            if (running is { IsCompleted: false })
+            {
+                e.Cancel = true;
+                Task.WhenAny(running, Task.Delay(TimeSpan.FromSeconds(20)))
+                    .ContinueWith(_ => Close(), TaskScheduler.FromCurrentSynchronizationContext());
+                return;
+            }
         }
         base.OnFormClosing(e);
     }
