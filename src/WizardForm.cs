@@ -143,7 +143,8 @@ sealed class WizardForm : Form
     {
         try
         {
-            using Stream? stream = System.Reflection.Assembly.GetExecutingAssembly()
+            // Left open: the image reads from its stream for as long as it lives.
+            Stream? stream = System.Reflection.Assembly.GetExecutingAssembly()
                 .GetManifestResourceStream("OcaDimSetup.artwork.png");
             return stream is null ? null : Image.FromStream(stream);
         }
