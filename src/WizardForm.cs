@@ -85,8 +85,7 @@ sealed class WizardForm : Form
         back.Click += (_, _) => BackClicked();
         footer.Controls.AddRange(new Control[] { step, status, back, next });
 
-        Panel scroller = new() { Dock = DockStyle.Fill, BackColor = Ink, AutoScroll = true };
-        body = scroller;
+        body = new Panel { Dock = DockStyle.Fill, BackColor = Ink, AutoScroll = true };
 
         Controls.Add(body);
         Controls.Add(header);
