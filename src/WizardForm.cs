@@ -150,7 +150,7 @@ sealed class WizardForm : Form
         catch (Exception) { return null; }
     }
 
-    /// <summary>Every control's bounds, for the verification tasks: a hand-positioned
+    /// <summary>Every control's bounds, to check the layout: a hand-positioned
     /// list cannot be trusted to stop at the window's edge by inspection alone.</summary>
     internal IEnumerable<string> BoundsDump() =>
         body.Controls.Cast<Control>()
